@@ -242,7 +242,7 @@ internal sealed class BackgroundTaskManager : IBackgroundTaskManager, IHostedLif
 
 		try {
 			// A run cancelled before it was picked up throws here with its own token. It settles
-			// as Cancelled and never becomes Running.
+			// as Canceled and never becomes Running.
 			token.ThrowIfCancellationRequested();
 			lock (_gate) {
 				_records[run.Id] = _records[run.Id] with {
@@ -271,7 +271,7 @@ internal sealed class BackgroundTaskManager : IBackgroundTaskManager, IHostedLif
 		var userCancellation = error is OperationCanceledException && token.IsCancellationRequested;
 		try {
 			// If the cancellation request itself faulted, that failure is folded into the error,
-			// and the run is then recorded as Failed rather than Cancelled.
+			// and the run is then recorded as Failed rather than Canceled.
 			await cancellation;
 		} catch (Exception exception) {
 			error = Combine(error, exception);
@@ -300,12 +300,12 @@ internal sealed class BackgroundTaskManager : IBackgroundTaskManager, IHostedLif
 		lock (_gate) {
 			run.Cancellation = null;
 			// Example: a job cancelled through CancelAsync that throws OperationCanceledException
-			// ends Cancelled with no message. If disposing its scope also throws, the run ends
+			// ends Canceled with no message. If disposing its scope also throws, the run ends
 			// Failed with the AggregateException message.
 			_records[run.Id] = _records[run.Id] with {
 				State = error is null
 					? BackgroundTaskState.Succeeded
-					: userCancellation ? BackgroundTaskState.Cancelled : BackgroundTaskState.Failed,
+					: userCancellation ? BackgroundTaskState.Canceled : BackgroundTaskState.Failed,
 				CompletedAt = _time.GetUtcNow(),
 				ErrorMessage = userCancellation ? null : error?.Message,
 			};
