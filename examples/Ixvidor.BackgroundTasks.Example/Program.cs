@@ -40,7 +40,7 @@ try { await broken.Completion; } catch (InvalidOperationException) { }
 
 await scheduled.Task;
 foreach (var info in tasks.GetSnapshot())
-    Console.WriteLine($"{info.Title,-10} {info.State,-10} {info.Progress?.Percent,4}% {info.Progress?.Message,-10} {info.ErrorMessage}");
+    Console.WriteLine($"{info.Title,-10} {info.State,-10} {(info.Progress?.Percent is { } percent ? $"{percent}%" : ""),5} {info.Progress?.Message,-10} {info.ErrorMessage}");
 
 tasks.ClearCompleted();
 Console.WriteLine($"Records left after ClearCompleted: {tasks.GetSnapshot().Count}");
