@@ -126,7 +126,7 @@ internal sealed class BackgroundTaskLifetime(IBackgroundTaskManager manager, IEn
 		// Stops first so that nothing is still using _stop, then disposes it even if stopping
 		// throws.
 		try {
-			await ((IHostedService) this).StopAsync(CancellationToken.None).ConfigureAwait(false);
+			await StopAsync(CancellationToken.None).ConfigureAwait(false);
 		} finally {
 			_stop.Dispose();
 		}

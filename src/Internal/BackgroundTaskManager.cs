@@ -192,7 +192,7 @@ internal sealed class BackgroundTaskManager : IBackgroundTaskManager, IHostedLif
     public async ValueTask DisposeAsync() {
 		// Goes through StopAsync so that disposal waits for active runs. The ApplicationStopping
 		// registration is dropped after that.
-		await ((IHostedService)this).StopAsync(CancellationToken.None).ConfigureAwait(false);
+		await StopAsync(CancellationToken.None).ConfigureAwait(false);
 		await _hostStopping.DisposeAsync().ConfigureAwait(false);
 	}
 
