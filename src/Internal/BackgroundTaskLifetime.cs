@@ -82,9 +82,7 @@ internal sealed class BackgroundTaskLifetime(IBackgroundTaskManager manager, IEn
 			: Task.CompletedTask;
 		// BeginStopping has already run inside StopAsync, so _cancellation is set. _triggers is
 		// final here, because StartedAsync adds no loops once _cancellation exists.
-		var cancellation = _cancellation!;
-		var triggers = _triggers;
-		return Task.WhenAll([stopping, cancellation, .. triggers]);
+		return Task.WhenAll([stopping, _cancellation!, .. _triggers]);
 	}
 
 	private async Task RunAsync(BackgroundTaskSchedule schedule)
